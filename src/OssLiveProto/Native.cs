@@ -16,6 +16,7 @@ static class UpdateHelper
     {
         if (p.StartsWith("\\\\?\\", StringComparison.Ordinal)) return p;
         string full = System.IO.Path.GetFullPath(p);
+        if (System.IO.Path.DirectorySeparatorChar == '/') return full;
         return full.StartsWith("\\\\", StringComparison.Ordinal)
             ? "\\\\?\\UNC\\" + full.Substring(2)
             : "\\\\?\\" + full;
