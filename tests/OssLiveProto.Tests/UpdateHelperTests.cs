@@ -63,7 +63,6 @@ public class UpdateHelperTests
             while (!File.Exists(Path.Combine(dir, "helper-ready.json")) && !File.Exists(Path.Combine(dir, "helper-error.json")) && !helper.HasExited) System.Threading.Thread.Sleep(100);
             running.Kill();
             while (!helper.WaitForExit(1000)) System.Diagnostics.Process.Start("xdotool", "key Return").WaitForExit();
-            helper.WaitForExit();
             return (helper.ExitCode, output.Result + errors.Result);
         }
 
