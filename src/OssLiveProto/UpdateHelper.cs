@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 
 static class UpdateHelper
 {
@@ -133,7 +132,7 @@ static class UpdateHelper
     }
     static int Run(string planFile, Action<string> progress)
     {
-        string updateDir = null, work = null, backup = null, installer = null, nonce = null;
+        string updateDir = null, backup = null, installer = null, nonce = null;
         string app = null, installDir = null, profile = null;
         bool installStarted = false, success = false, restored = false, showFailure = false, confirmedRunning = false;
         System.Threading.Mutex mutex = null;
