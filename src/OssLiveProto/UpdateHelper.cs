@@ -150,7 +150,7 @@ static class UpdateHelper
             Need(updateDir.StartsWith(profile + System.IO.Path.DirectorySeparatorChar + "update-cache" + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase), "更新缓存不属于当前用户资料目录");
             Need(!profile.StartsWith(installDir + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && !installDir.StartsWith(profile + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase), "软件与用户资料目录必须分离");
             Need(Hash(app) == Text(plan, "currentExeSha256"), "当前程序已变化，请重新启动后更新");
-            var candidateVersion = new System.Version(Text(manifest, "version")); Need((candidateVersion > new System.Version(Text(plan, "currentVersion"))), "禁止安装相同或更旧的版本");
+            var candidateVersion = new System.Version(Text(manifest, "version")); Need(candidateVersion > new System.Version(Text(plan, "currentVersion")), "禁止安装相同或更旧的版本");
             installer = System.IO.Path.Combine(updateDir, "setup.exe"); SafeTreePath(installer);
             Need(new System.IO.FileInfo(IoPath(installer)).Length == Convert.ToInt64(manifest["bytes"]) && Hash(installer) == Text(manifest, "sha256"), "安装包校验失败，禁止安装");
             mutex = new System.Threading.Mutex(true, @"Local\VALLEREL.FindX.Update." + Hash(app).Substring(0, 24), out var first);
