@@ -134,7 +134,7 @@ static class UpdateHelper
     {
         string updateDir = null, backup = null, installer = null, nonce = null;
         string app = null, installDir = null, profile = null;
-        bool installStarted = false, success = false, restored = false, showFailure = false, confirmedRunning = false;
+        bool installStarted = false, success = false, restored = false, showFailure = false, appExited = false;
         System.Threading.Mutex mutex = null;
         try
         {
@@ -178,7 +178,7 @@ static class UpdateHelper
                 Need(DateTime.UtcNow < deadline, "软件尚未退出，更新未安装");
                 System.Threading.Thread.Sleep(200);
             }
-            confirmedRunning = true;
+            appExited = true;
             progress("正在备份当前版本与主播资料…"); CopyTree(installDir, backup);
             string profileBackup = System.IO.Path.Combine(updateDir, "profile-backup-" + nonce); System.IO.Directory.CreateDirectory(IoPath(profileBackup));
             foreach (var file in System.IO.Directory.GetFiles(IoPath(profile)))
@@ -227,11 +227,11 @@ static class UpdateHelper
             string message = exception.Message + (restored ? "\n已恢复原程序，账号和主播资料保留。" : "\n原有账号和主播资料已保留，请重新打开软件检查。");
             try { if (updateDir != null) Atomic(System.IO.Path.Combine(updateDir, "helper-error.json"), new { ok = false, message = exception.Message, restored, nonce }); }
             catch { }
-            if (confirmedRunning)
+            if (appExited)
             {
                 System.Windows.Forms.MessageBox.Show(message, "VALLEREL FindX 更新未完成", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
             }
-            if (restored || (confirmedRunning && !installStarted))
+            if (restored || (appExited && !installStarted))
             {
                 // Relaunch only after a verified rollback, or when no
                 // installer ever started. Never relaunch a partially replaced app.
