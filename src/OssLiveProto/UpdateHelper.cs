@@ -163,9 +163,9 @@ static class UpdateHelper
             backup = System.IO.Path.Combine(updateDir, "previous-app-" + nonce);
             Need(!System.IO.Directory.Exists(IoPath(backup)), "更新备份已存在，请重新检查更新");
             long requiredProfile = TreeSize(installDir) + Convert.ToInt64(manifest["bytes"]) * 3 + 256L * 1024 * 1024;
-            foreach (string element in new[] { "private-workspaces", "creator-data", "sent-history" })
+            foreach (string folder in new[] { "private-workspaces", "creator-data", "sent-history" })
             {
-                string source = System.IO.Path.Combine(profile, element);
+                string source = System.IO.Path.Combine(profile, folder);
                 if (System.IO.Directory.Exists(IoPath(source))) requiredProfile += TreeSize(source);
             }
             Need(new System.IO.DriveInfo(System.IO.Path.GetPathRoot(updateDir)).AvailableFreeSpace > requiredProfile, "用户资料磁盘空间不足，尚未退出软件");
@@ -195,10 +195,10 @@ static class UpdateHelper
                     throw new System.IO.IOException("用户配置仍被占用，更新已停止");
                 }
             }
-            foreach (string element in new[] { "private-workspaces", "creator-data", "sent-history" })
+            foreach (string folder in new[] { "private-workspaces", "creator-data", "sent-history" })
             {
-                string source = System.IO.Path.Combine(profile, element);
-                if (System.IO.Directory.Exists(IoPath(source))) CopyTree(source, System.IO.Path.Combine(profileBackup, element));
+                string source = System.IO.Path.Combine(profile, folder);
+                if (System.IO.Directory.Exists(IoPath(source))) CopyTree(source, System.IO.Path.Combine(profileBackup, folder));
             }
             progress("正在安装新版本，请稍候…");
             using (var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(installer, "/S --updated /D=" + installDir) { UseShellExecute = false, CreateNoWindow = true, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden }))
